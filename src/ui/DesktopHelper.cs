@@ -353,6 +353,23 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
             }
         }
 
+        private static Uri GetAuthorityInformationAccessOcspUrl(X509Certificate cert)
+        {
+            Asn1Object aia = GetExtensionValue(cert, X509Extensions.AuthorityInfoAccess.Id);
+            if (aia == null)
+            {
+                return null;
+            }
+            foreach (AccessDescription description in AuthorityInformationAccess.GetInstance(aia).GetAccessDescriptions())
+            {
+                if (description.AccessMethod.Equals(AccessDescription.IdADOcsp) && description.AccessLocation.TagNo == GeneralName.UniformResourceIdentifier)
+                {
+                    return new Uri(DerIA5String.GetInstance(description.AccessLocation.Name).GetString());
+                }
+            }
+            return null;
+        }
+
         private static OcspReq GenerateOcspRequest(X509Certificate issuerCert, BigInteger serialNumber)
         {
             try
@@ -420,7 +437,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
             try
             {
                 OcspResp resp = new OcspResp(binaryResp);
-                if (resp.Status != (int)OcspRespGenerator.Successful)
+                if (resp.Status != (int)OCSPRespGenerator.Successful)
                 {
                     return ValidationStatus.Unknown;
                 }

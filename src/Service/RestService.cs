@@ -1,0 +1,48 @@
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.SelfHost;
+
+namespace Renredex.SignForElo.Client.DesktopSigner.Service
+{
+    public class RestService
+    {
+        /// <summary>Spustí HTTP službu pro webovou aplikaci na adrese, kterou rezervuje AclUrlInstaller, a obsluhuje ji.</summary>
+        public static void ExecuteHttp()
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                HttpSelfHostConfiguration config = new HttpSelfHostConfiguration("http://localhost:9797");
+                config.Routes.MapHttpRoute("DefaultApi", "api/{controller}");
+                config.MessageHandlers.Add(new CorsHandler());
+                HttpSelfHostServer server = new HttpSelfHostServer(config);
+                try
+                {
+                    server.OpenAsync().Wait();
+                    break;
+                }
+                catch (AggregateException ex) when (attempt < 3)
+                {
+                    Logger.Warning("RestService open, attempt " + attempt, ex);
+                    server.CloseAsync().Wait();
+                    server.Dispose();
+                }
+            }
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>Stránka webové aplikace běží na jiném původu, proto každá odpověď povoluje její čtení.</summary>
+        private class CorsHandler : DelegatingHandler
+        {
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                HttpResponseMessage response = await base.SendAsync(request, cancellationToken);
+                response.Headers.Add("Access-Control-Allow-Origin", "*");
+                response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
+                return response;
+            }
+        }
+    }
+}

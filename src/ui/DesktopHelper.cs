@@ -183,10 +183,8 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
             bool result = true;
             reason = "";
             X509CertificateParser certificateParser = new X509CertificateParser();
-            X500DistinguishedName dn = certificate.SubjectName;
-            AsnEncodedData asnData = new AsnEncodedData("O", dn.RawData);
-            string organization = asnData.Format(false);
-            string[] blockedOrganization = (string[])DesktopHelper.GetParent(Application.UserAppDataRegistry).GetValue("BlockedOrganization", new string[] { "" });
+            string organization = string.Join(", ", certificateParser.ReadCertificate(certificate.RawData).SubjectDN.GetValueList(X509Name.O));
+            string[] blockedOrganization = (string[])DesktopHelper.GetParent(Application.UserAppDataRegistry).GetValue("BlockedOrganization", new string[0]);
             Array.Resize(ref blockedOrganization, blockedOrganization.Length + 1);
             blockedOrganization[blockedOrganization.Length - 1] = "Ředitelství silnic a dálnic ČR";
             foreach (string orgName in blockedOrganization)

@@ -23,6 +23,8 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Service
                     server.OpenAsync().Wait();
                     break;
                 }
+                // Mono's channel listener now and then hands back no IAsyncResult when it accepts the first
+                // channel at once, which faults OpenAsync; closing the listener and opening it again serves.
                 catch (AggregateException ex) when (attempt < 3)
                 {
                     Logger.Warning("RestService open, attempt " + attempt, ex);

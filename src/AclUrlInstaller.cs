@@ -27,6 +27,10 @@ namespace Renredex.SignForElo.Client.DesktopSigner
 				processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 				Process p = Process.Start(processStartInfo);
 				p.WaitForExit();
+				if (p.ExitCode != 0)
+				{
+					throw new InstallException("netsh exit code " + p.ExitCode);
+				}
 			}
 			catch (System.Exception e)
 			{
@@ -46,6 +50,10 @@ namespace Renredex.SignForElo.Client.DesktopSigner
 				processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 				Process p = Process.Start(processStartInfo);
 				p.WaitForExit();
+				if (p.ExitCode != 0)
+				{
+					throw new InstallException("netsh exit code " + p.ExitCode);
+				}
 			}
 			catch (System.Exception e)
 			{

@@ -65,7 +65,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner
                     string logFile = (string)DesktopHelper.GetParent(Application.UserAppDataRegistry).GetValue("LogFile");
                     if (logFile != null)
                     {
-                        string m = DateTime.Now.ToString("O") + " " + messageType.ToString() + ": " + message + Environment.NewLine;
+                        string m = DateTime.Now.ToString("O") + " " + messageType.ToString() + ": " + message + (e != null ? " " + e : "") + Environment.NewLine;
                         File.AppendAllText(logFile, m);
                     }
                 }

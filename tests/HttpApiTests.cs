@@ -52,7 +52,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
             }
 
             HttpResponseMessage posted = client.PostAsync("api/status", Json("\"\"")).Result;
-            Assert.Equal("{Version: " + version + " }", posted.Content.ReadAsStringAsync().Result);
+            Assert.Equal(version, (string)JObject.Parse(posted.Content.ReadAsStringAsync().Result)["Version"]);
 
             HttpResponseMessage preflight = client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "api/sign")).Result;
             Assert.True(preflight.IsSuccessStatusCode);
@@ -142,7 +142,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
             });
         }
 
-        private static Form[] OpenForms()
+        internal static Form[] OpenForms()
         {
             try
             {

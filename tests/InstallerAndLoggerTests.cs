@@ -1,6 +1,9 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Renredex.SignForElo.Client.DesktopSigner.ui;
@@ -27,6 +30,10 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
                 AclUrlInstaller installer = new AclUrlInstaller();
                 installer.Install(new Hashtable());
                 Assert.Equal(new[] { "http://+:9797/ everyone" }, File.ReadAllLines(reservations));
+                Form errorBox = null;
+                Task<bool> closed = Task.Run(() => SpinWait.SpinUntil(() => (errorBox = HttpApiTests.OpenForms().FirstOrDefault(f => f.Visible && f.Text == "Instalation error.")) != null, TimeSpan.FromSeconds(10)) && (bool)errorBox.Invoke((Func<bool>)(() => { errorBox.Close(); return true; })));
+                installer.Install(new Hashtable());
+                Assert.True(closed.Result, "a second reservation of the URL failed in netsh and no error was shown");
                 installer.Uninstall(new Hashtable());
                 Assert.Empty(File.ReadAllLines(reservations));
             }

@@ -13,7 +13,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
         public HttpResponseMessage Post([FromBody] string value)
         {
             String signForm_title = Service.SigningToolContext.signingForm.ProductVersion;
-            String json_response = String.Format("{{Version: {0} }}", signForm_title);
+            String json_response = String.Format("{{\"Version\": \"{0}\"}}", signForm_title);
             var response = Request.CreateResponse(HttpStatusCode.OK);
             response.Content = new StringContent(json_response, Encoding.UTF8, "application/json");
             return response;
@@ -32,6 +32,10 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
                 certificatesCount = certs.Count;
             } catch
             {
+            }
+            finally
+            {
+                store.Close();
             }
 
             String signForm_title = Service.SigningToolContext.signingForm.ProductVersion;

@@ -30,8 +30,16 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
                 AclUrlInstaller installer = new AclUrlInstaller();
                 installer.Install(new Hashtable());
                 Assert.Equal(new[] { "http://+:9797/ everyone" }, File.ReadAllLines(reservations));
-                Form errorBox = null;
-                Task<bool> closed = Task.Run(() => SpinWait.SpinUntil(() => (errorBox = HttpApiTests.OpenForms().FirstOrDefault(f => f.Visible && f.Text == "Instalation error.")) != null, TimeSpan.FromSeconds(10)) && (bool)errorBox.Invoke((Func<bool>)(() => { errorBox.Close(); return true; })));
+                Task<bool> closed = Task.Run(() =>
+                {
+                    Form errorBox = null;
+                    if (!SpinWait.SpinUntil(() => (errorBox = HttpApiTests.OpenForms().FirstOrDefault(f => f.Visible && f.Text == "Instalation error.")) != null, TimeSpan.FromSeconds(10)))
+                    {
+                        return false;
+                    }
+                    errorBox.Invoke((MethodInvoker)errorBox.Close);
+                    return true;
+                });
                 installer.Install(new Hashtable());
                 Assert.True(closed.Result, "a second reservation of the URL failed in netsh and no error was shown");
                 installer.Uninstall(new Hashtable());

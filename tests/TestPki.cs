@@ -12,6 +12,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Pkcs;
@@ -161,11 +162,21 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
             return generator;
         }
 
+        /// <summary>A 1024-bit key that Mono's store keeps: it pads d to 128 bytes and dp, dq, qInv to 64, and its BTLS
+        /// layer drops the private key when one of them is more than 8 bits shorter than that (about 1 key in 20).</summary>
         private static AsymmetricCipherKeyPair NewKey()
         {
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(random, 1024));
-            return generator.GenerateKeyPair();
+            while (true)
+            {
+                AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
+                RsaPrivateCrtKeyParameters key = (RsaPrivateCrtKeyParameters)pair.Private;
+                if (key.Exponent.BitLength >= 1016 && new[] { key.DP, key.DQ, key.QInv }.All(value => value.BitLength >= 504))
+                {
+                    return pair;
+                }
+            }
         }
     }
 

@@ -130,8 +130,8 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
         /// <summary>Waits for the certificate picker and chooses the certificate in it, or cancels it for null.</summary>
         private static void AnswerPicker(X509Certificate2 choice)
         {
-            Form picker = null;
-            Assert.True(SpinWait.SpinUntil(() => (picker = OpenForms().FirstOrDefault(f => !(f is SigningForm) && f.Visible)) != null, TimeSpan.FromSeconds(30)), "no certificate picker was shown");
+            Form picker = WaitForForm(f => !(f is SigningForm), TimeSpan.FromSeconds(30));
+            Assert.True(picker != null, "no certificate picker was shown");
             picker.Invoke((MethodInvoker)delegate
             {
                 foreach (ListViewItem item in picker.Controls.OfType<ListView>().Single().Items)
@@ -142,7 +142,15 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
             });
         }
 
-        internal static Form[] OpenForms()
+        /// <summary>Waits for a visible form that matches, and gives null when none is shown in time.</summary>
+        internal static Form WaitForForm(Func<Form, bool> match, TimeSpan timeout)
+        {
+            Form form = null;
+            SpinWait.SpinUntil(() => (form = OpenForms().FirstOrDefault(f => f.Visible && match(f))) != null, timeout);
+            return form;
+        }
+
+        private static Form[] OpenForms()
         {
             try
             {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -32,8 +30,8 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
                 Assert.Equal(new[] { "http://+:9797/ everyone" }, File.ReadAllLines(reservations));
                 Task<bool> closed = Task.Run(() =>
                 {
-                    Form errorBox = null;
-                    if (!SpinWait.SpinUntil(() => (errorBox = HttpApiTests.OpenForms().FirstOrDefault(f => f.Visible && f.Text == "Instalation error.")) != null, TimeSpan.FromSeconds(10)))
+                    Form errorBox = HttpApiTests.WaitForForm(f => f.Text == "Instalation error.", TimeSpan.FromSeconds(10));
+                    if (errorBox == null)
                     {
                         return false;
                     }

@@ -172,7 +172,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Tests
             {
                 AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
                 RsaPrivateCrtKeyParameters key = (RsaPrivateCrtKeyParameters)pair.Private;
-                if (key.Exponent.BitLength >= 1016 && new[] { key.DP, key.DQ, key.QInv }.All(value => value.BitLength >= 504))
+                if (key.Exponent.BitLength >= key.Modulus.BitLength - 8 && new[] { key.DP, key.DQ, key.QInv }.All(value => value.BitLength >= key.Modulus.BitLength / 2 - 8))
                 {
                     return pair;
                 }

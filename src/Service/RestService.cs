@@ -17,6 +17,9 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Service
                 HttpSelfHostConfiguration config = new HttpSelfHostConfiguration("http://localhost:9797");
                 config.Routes.MapHttpRoute("DefaultApi", "api/{controller}");
                 config.MessageHandlers.Add(new CorsHandler());
+                // Under Mono each request the server waits for holds a pool thread; the default of 100 per processor
+                // would take all of the pool's threads (200 on two processors) and the service would stop answering.
+                config.MaxConcurrentRequests = 16;
                 HttpSelfHostServer server = new HttpSelfHostServer(config);
                 try
                 {

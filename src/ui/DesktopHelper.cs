@@ -372,7 +372,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
         {
             try
             {
-                return GenerateOcspRequest(new CertificateID("1.3.14.3.2.26", issuerCert, serialNumber));
+                return GenerateOcspRequest(new CertificateID(CertificateID.HashSha1, issuerCert, serialNumber));
             }
             catch
             {
@@ -435,7 +435,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
             try
             {
                 OcspResp resp = new OcspResp(binaryResp);
-                if (resp.Status != (int)OCSPRespGenerator.Successful)
+                if (resp.Status != OCSPRespGenerator.Successful)
                 {
                     return ValidationStatus.Unknown;
                 }
@@ -515,7 +515,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
         {
             try
             {
-                CertificateID id = new CertificateID("1.3.14.3.2.26", issuerCert, certificate.SerialNumber);
+                CertificateID id = new CertificateID(CertificateID.HashSha1, issuerCert, certificate.SerialNumber);
                 if (!id.SerialNumber.Equals(certificateId.SerialNumber))
                 {
                     throw new Exception("Invalid certificate ID in response");
@@ -547,12 +547,12 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
                             foreach (DistributionPoint point in CrlDistPoint.GetInstance(fpObj).GetDistributionPoints())
                             {
                                 DistributionPointName pointName = point.DistributionPointName;
-                                if ((pointName != null) && (pointName.Type == 0))
+                                if ((pointName != null) && (pointName.Type == DistributionPointName.FullName))
                                 {
                                     GeneralName[] tarry = GeneralNames.GetInstance(pointName.Name).GetNames();
                                     for (int i = 0; i < tarry.Length; i++)
                                     {
-                                        if (tarry[i].TagNo == 6)
+                                        if (tarry[i].TagNo == GeneralName.UniformResourceIdentifier)
                                         {
                                             string url = DerIA5String.GetInstance(tarry[i].Name).GetString();
                                             if (url.ToLower().StartsWith("http"))

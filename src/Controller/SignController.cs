@@ -22,7 +22,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
                 {
                     byte[] bytesToBeSigned = Convert.FromBase64String(request.ToBeSigned.Bytes);
 
-                    byte[] signedBytes = SignController.GetSignature4(bytesToBeSigned, Service.SigningToolContext.signingForm.SelectedCertificate);
+                    byte[] signedBytes = GetSignature(bytesToBeSigned, Service.SigningToolContext.signingForm.SelectedCertificate);
 
                     reply.Response = new CertificatesReply.TResponse();
                     reply.Response.SignatureValue = Convert.ToBase64String(signedBytes);
@@ -52,7 +52,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
 
 
 
-        public static byte[] GetSignature4(byte[] message, X509Certificate2 certificate)
+        public static byte[] GetSignature(byte[] message, X509Certificate2 certificate)
         {
             System.Security.Cryptography.Oid oid = System.Security.Cryptography.Oid.FromFriendlyName(
               "SHA256", System.Security.Cryptography.OidGroup.All);

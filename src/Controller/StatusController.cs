@@ -12,8 +12,8 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
         [HttpPost]
         public HttpResponseMessage Post([FromBody] string value)
         {
-            String signForm_title = Service.SigningToolContext.signingForm.ProductVersion;
-            String json_response = String.Format("{{\"Version\": \"{0}\"}}", signForm_title);
+            String version = Service.SigningToolContext.signingForm.ProductVersion;
+            String json_response = String.Format("{{\"Version\": \"{0}\"}}", version);
             var response = Request.CreateResponse(HttpStatusCode.OK);
             response.Content = new StringContent(json_response, Encoding.UTF8, "application/json");
             return response;
@@ -38,8 +38,8 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
                 store.Close();
             }
 
-            String signForm_title = Service.SigningToolContext.signingForm.ProductVersion;
-            String html_response = string.Format("<html><body><h1>Sign for ELO 5 - Web Edition</h1><h4>Desktop Signer - Status page</h4><h4>Version: {0}</h4><h5>(c) Renredex s.r.o.</h5><h4>Certificates: {1}</h4></body></html>", signForm_title, certificatesCount);
+            String version = Service.SigningToolContext.signingForm.ProductVersion;
+            String html_response = string.Format("<html><body><h1>Sign for ELO 5 - Web Edition</h1><h4>Desktop Signer - Status page</h4><h4>Version: {0}</h4><h5>(c) Renredex s.r.o.</h5><h4>Certificates: {1}</h4></body></html>", version, certificatesCount);
             var response = Request.CreateResponse(HttpStatusCode.OK);
             response.Content = new StringContent(html_response, Encoding.UTF8, "text/html");
             return response;

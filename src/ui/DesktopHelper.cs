@@ -32,7 +32,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
                 Logger.Debug("GetCertificateByUI");
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-                X509Certificate2Collection collection2 = new X509Certificate2Collection();
+                X509Certificate2Collection collection = new X509Certificate2Collection();
                 Logger.Debug("certificates.Count: " + certificates.Count);
                 foreach (X509Certificate2 cert in certificates)
                 {
@@ -40,7 +40,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
                     Logger.Debug("certificate.Version: " + cert.Version);
                     if (cert.Version < 3)
                     {
-                        collection2.Add(cert);
+                        collection.Add(cert);
                         continue;
                     }
                     X509EnhancedKeyUsageExtension extension = cert.Extensions["2.5.29.37"] as X509EnhancedKeyUsageExtension;
@@ -51,34 +51,34 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
                         Logger.Debug("eku.EnhancedKeyUsages[\"1.3.6.1.4.1.311.10.3.12\"] " + extension.EnhancedKeyUsages["1.3.6.1.4.1.311.10.3.12"]);
                         if (extension.EnhancedKeyUsages["1.3.6.1.5.5.7.3.4"] != null)
                         {
-                            collection2.Add(cert);
+                            collection.Add(cert);
                         }
                         else if (extension.EnhancedKeyUsages["1.3.6.1.4.1.311.10.3.12"] != null)
                         {
-                            collection2.Add(cert);
+                            collection.Add(cert);
                         }
                         continue;
                     }
-                    collection2.Add(cert);
+                    collection.Add(cert);
                 }
-                X509Certificate2 local2 = null;
-                X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(collection2,
+                X509Certificate2 selectedCertificate = null;
+                X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(collection,
                   SignResource.chooseCertTitle,
                   SignResource.chooseCertMessage,
                   X509SelectionFlag.SingleSelection,
                   owner.Handle);
                 if (selected.Count > 0)
                 {
-                    X509Certificate2Enumerator enumerator2 = selected.GetEnumerator();
-                    enumerator2.MoveNext();
-                    local2 = enumerator2.Current;
-                    Logger.Debug("Selected: " + local2);
+                    X509Certificate2Enumerator enumerator = selected.GetEnumerator();
+                    enumerator.MoveNext();
+                    selectedCertificate = enumerator.Current;
+                    Logger.Debug("Selected: " + selectedCertificate);
                 }
                 else
                 {
                     Logger.Debug("Selected.Count: 0");
                 }
-                result = local2;
+                result = selectedCertificate;
             }
             catch (Exception e)
             {
@@ -205,7 +205,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
                 Uri ocspUrl = GetAuthorityInformationAccessOcspUrl(certificateParser.ReadCertificate(certificate.RawData));
                 if (ocspUrl != null)
                 {
-                    X509Certificate issuer = GetRootCertificate(certificate);
+                    X509Certificate issuer = GetIssuerCertificate(certificate);
                     if (issuer != null)
                     {
                         ocspStatus = (issuer == null) ? ValidationStatus.Unknown : OCSPValidation(certificateParser.ReadCertificate(certificate.RawData), issuer, ocspUrl);
@@ -303,7 +303,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
             }
         }
 
-        private static X509Certificate GetRootCertificate(X509Certificate2 signingCertificate)
+        private static X509Certificate GetIssuerCertificate(X509Certificate2 signingCertificate)
         {
             try
             {
@@ -387,9 +387,9 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
                 OcspReqGenerator ocspRequestGenerator = new OcspReqGenerator();
                 ocspRequestGenerator.AddRequest(id);
                 Asn1OctetString asn1OctetString = new DerOctetString(new DerOctetString(new byte[] { 1, 3, 6, 1, 5, 5, 7, 48, 1, 1 }));
-                Dictionary<DerObjectIdentifier, X509Extension> dd = new Dictionary<DerObjectIdentifier, X509Extension>();
-                dd.Add(OcspObjectIdentifiers.PkixOcsp, new X509Extension(false, asn1OctetString));
-                ocspRequestGenerator.SetRequestExtensions(new X509Extensions(dd));
+                Dictionary<DerObjectIdentifier, X509Extension> extensions = new Dictionary<DerObjectIdentifier, X509Extension>();
+                extensions.Add(OcspObjectIdentifiers.PkixOcsp, new X509Extension(false, asn1OctetString));
+                ocspRequestGenerator.SetRequestExtensions(new X509Extensions(extensions));
 
                 return ocspRequestGenerator.Generate();
             }
@@ -536,25 +536,25 @@ namespace Renredex.SignForElo.Client.DesktopSigner.ui
         {
             try
             {
-                X509Extensions exts2 = X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(cert.RawData)).TbsCertificate.Extensions;
-                if (exts2 != null)
+                X509Extensions extensions = X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(cert.RawData)).TbsCertificate.Extensions;
+                if (extensions != null)
                 {
-                    foreach (DerObjectIdentifier oid in exts2.ExtensionOids)
+                    foreach (DerObjectIdentifier oid in extensions.ExtensionOids)
                     {
-                        Asn1Object fpObj = Asn1Object.FromByteArray(exts2.GetExtension(oid).Value.GetOctets());
+                        Asn1Object extensionValue = Asn1Object.FromByteArray(extensions.GetExtension(oid).Value.GetOctets());
                         if (oid.Equals(X509Extensions.CrlDistributionPoints))
                         {
-                            foreach (DistributionPoint point in CrlDistPoint.GetInstance(fpObj).GetDistributionPoints())
+                            foreach (DistributionPoint point in CrlDistPoint.GetInstance(extensionValue).GetDistributionPoints())
                             {
                                 DistributionPointName pointName = point.DistributionPointName;
                                 if ((pointName != null) && (pointName.Type == DistributionPointName.FullName))
                                 {
-                                    GeneralName[] tarry = GeneralNames.GetInstance(pointName.Name).GetNames();
-                                    for (int i = 0; i < tarry.Length; i++)
+                                    GeneralName[] names = GeneralNames.GetInstance(pointName.Name).GetNames();
+                                    for (int i = 0; i < names.Length; i++)
                                     {
-                                        if (tarry[i].TagNo == GeneralName.UniformResourceIdentifier)
+                                        if (names[i].TagNo == GeneralName.UniformResourceIdentifier)
                                         {
-                                            string url = DerIA5String.GetInstance(tarry[i].Name).GetString();
+                                            string url = DerIA5String.GetInstance(names[i].Name).GetString();
                                             if (url.ToLower().StartsWith("http"))
                                             {
                                                 return url;

@@ -29,7 +29,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner
                 }
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                Thread httpThread = new Thread(new ThreadStart(RestService.ExecuteHttp));
+                Thread httpThread = new Thread(RestService.ExecuteHttp);
                 httpThread.Start();
 
                 Application.EnableVisualStyles();

@@ -1,5 +1,4 @@
 using Renredex.SignForElo.Client.DesktopSigner.Model;
-using From = System.Web.Http.FromBodyAttribute;
 using System;
 using System.Web.Http;
 
@@ -8,7 +7,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
     public class CertificatesController : ApiController
     {
         [HttpPost]
-        public CertificatesReply Post([From]string value)
+        public CertificatesReply Post([FromBody]string value)
         {
             try
             {
@@ -18,8 +17,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
                     Service.SigningToolContext.signingForm.ShowDialog();
                 }
 
-                CertificatesReply reply = Service.SigningToolContext.signingForm.CertificatesReply;
-                return reply;
+                return Service.SigningToolContext.signingForm.CertificatesReply;
             }
             catch (Exception ex)
             {

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Http;
 
-using From = System.Web.Http.FromBodyAttribute;
 using Renredex.SignForElo.Client.DesktopSigner.Model;
 
 namespace Renredex.SignForElo.Client.DesktopSigner.Controller
@@ -11,7 +10,7 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
     public class SignController : ApiController
     {
         [HttpPost]
-        public CertificatesReply Post([From]CertificateRequest request)
+        public CertificatesReply Post([FromBody]CertificateRequest request)
         {
             CertificatesReply reply = new CertificatesReply();
 
@@ -54,11 +53,10 @@ namespace Renredex.SignForElo.Client.DesktopSigner.Controller
 
         public static byte[] GetSignature(byte[] message, X509Certificate2 certificate)
         {
-            System.Security.Cryptography.Oid oid = System.Security.Cryptography.Oid.FromFriendlyName(
-              "SHA256", System.Security.Cryptography.OidGroup.All);
+            Oid oid = Oid.FromFriendlyName("SHA256", OidGroup.All);
             try
             {
-                return (certificate.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider).SignData(message, oid.Value);
+                return (certificate.PrivateKey as RSACryptoServiceProvider).SignData(message, oid.Value);
             }
             catch (CryptographicException ex)
             {
